@@ -256,11 +256,11 @@ public class Host : Form {
         // Empty segments reject "a//b" and a trailing slash, and "." or ".." are refused outright
         // rather than resolved.
         foreach (string p in parts) if (p.Length == 0 || p == "." || p == "..") return null;
-        string abs = Path.GetFullPath(root).TrimEnd('\\');
-        string full = Path.GetFullPath(Path.Combine(abs, string.Join("\\", parts)));
-        // Compared with a trailing backslash, so a sibling folder such as "web2" cannot pass as
+        string abs = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+        string full = Path.GetFullPath(Path.Combine(abs, string.Join(Path.DirectorySeparatorChar.ToString(), parts)));
+        // Compared with a trailing separator, so a sibling folder such as "web2" cannot pass as
         // being inside "web".
-        return full.StartsWith(abs + "\\", StringComparison.OrdinalIgnoreCase) ? full : null;
+        return full.StartsWith(abs + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? full : null;
     }
 
     // Up to three levels deep. A folder that does not exist is the same "no data" as an empty one,
