@@ -45,7 +45,7 @@ public class Host : Form {
             // be written beside the executable.
             CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, udf);
             await view.EnsureCoreWebView2Async(env);
-        } catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException) {
+        } catch (WebView2RuntimeNotFoundException) {
             AskForEngine();
             Close();
             return;
@@ -396,7 +396,7 @@ public class Host : Form {
                 for (int i = 0; i < 30; i++) {
                     EventWaitHandle open;
                     if (EventWaitHandle.TryOpenExisting(@"Local\" + instance + "-open", out open)) { open.Set(); break; }
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                 }
             }
             return 0;
