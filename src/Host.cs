@@ -339,13 +339,11 @@ public class Host : Form {
     static bool Flag(string[] args, string name) => Array.IndexOf(args, name) >= 0;
 
     static int Stop(string instance, bool forget, string data) {
-        EventWaitHandle stop;
         // --quit and --uninstall signal different events, so the running copy knows whether to
         // forget its files. Nothing is signalled when no copy is running.
-        if (EventWaitHandle.TryOpenExisting(@"Local\" + instance + (forget ? "-forget" : "-quit"), out stop)) {
+        if (EventWaitHandle.TryOpenExisting(@"Local\" + instance + (forget ? "-forget" : "-quit"), out EventWaitHandle stop)) {
             stop.Set();
-            Mutex run;
-            if (Mutex.TryOpenExisting(@"Local\" + instance + "-run", out run)) {
+            if (Mutex.TryOpenExisting(@"Local\" + instance + "-run", out Mutex run)) {
                 // Waits up to 15 seconds for the running copy to release its run mutex, meaning it
                 // has exited. Ownership is dropped at once, because the wait is only a join.
                 try { if (run.WaitOne(15000)) run.ReleaseMutex(); }
@@ -394,8 +392,7 @@ public class Host : Form {
                 // Up to 30 tries 100 ms apart, about 3 seconds, which gives a copy that is still
                 // starting time to create its open event.
                 for (int i = 0; i < 30; i++) {
-                    EventWaitHandle open;
-                    if (EventWaitHandle.TryOpenExisting(@"Local\" + instance + "-open", out open)) { open.Set(); break; }
+                    if (EventWaitHandle.TryOpenExisting(@"Local\" + instance + "-open", out EventWaitHandle open)) { open.Set(); break; }
                     Thread.Sleep(100);
                 }
             }
