@@ -127,10 +127,10 @@ public class Host : Form {
         if (path == "/api/update/fetch" || path == "/api/update/state" || path == "/api/update/run") {
             // Fetch and run act only on POST. Any other method, and the state path, return the
             // current state.
-            string u = path == "/api/update/fetch" && e.Request.Method == "POST" ? Updater.Fetch(ReadAll(e.Request.Content))
+            string state = path == "/api/update/fetch" && e.Request.Method == "POST" ? Updater.Fetch(ReadAll(e.Request.Content))
                 : path == "/api/update/run" && e.Request.Method == "POST" ? Updater.Run()
                 : Updater.State();
-            body = Encoding.UTF8.GetBytes(u);
+            body = Encoding.UTF8.GetBytes(state);
             type = "application/json; charset=utf-8";
         } else if (path == "/api/list") {
             body = Encoding.UTF8.GetBytes(ListJson());
